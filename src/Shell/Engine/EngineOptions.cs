@@ -28,5 +28,5 @@ public sealed class EngineOptions
 
     public string AddLocalAppUrl => $"http://{Host}/local/apps";
 
-    public string WhoAmiUrl => $"http://{Host}/whoami";
+    public string WhoAmIUrl => $"http://{Host}/whoami";
 }

@@ -334,7 +334,7 @@ public sealed class EngineProcess : IDisposable
     {
         try
         {
-            using var response = await _http.GetAsync(_options.WhoAmiUrl).ConfigureAwait(false);
+            using var response = await _http.GetAsync(_options.WhoAmIUrl).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
                 return null;
 
